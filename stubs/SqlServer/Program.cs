@@ -164,7 +164,7 @@ namespace Stubs
             byte type = r.ReadByte();
             if (type == 0xE7)
             {
-                r.ReadBytes(7);
+                r.ReadBytes(7); // max length, collation
                 int length = r.ReadUInt16();
                 return length == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(r.ReadBytes(length));
             }
