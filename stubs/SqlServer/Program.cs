@@ -249,16 +249,16 @@ namespace Stubs
             {
                 return sql;
             }
+            Group table = insert.Groups[1];
             List<string> columns = new List<string>();
             using SqliteCommand cmd = db.CreateCommand();
             cmd.CommandText = "select name from pragma_table_info(@table) where not (pk = 1 and type = 'INTEGER' collate nocase) order by cid";
-            cmd.Parameters.AddWithValue("@table", insert.Groups[1].Value);
+            cmd.Parameters.AddWithValue("@table", table.Value);
             using SqliteDataReader r = cmd.ExecuteReader();
             while (r.Read())
             {
                 columns.Add(r.GetString(0));
             }
-            Group table = insert.Groups[1];
             return sql.Insert(table.Index + table.Length, " (" + string.Join(",", columns) + ")");
         }
 
