@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Reflection;
 using GalvaDor.BMS.Component;
 using GalvaDor.BMS.Domain;
@@ -46,6 +47,15 @@ namespace GalvaDor.BMS.Tests
             return component.GetAllBookList().Rows.Cast<DataRow>().Where(row => (string)row["图书名称"] == book.BookName).Select(row => (int)row["ID"]).Single();
         }
 
+        /// <summary>
+        /// 清空连接池后仍连着替身的连接，即没有关闭的连接
+        /// </summary>
+        private static int OpenConnections()
+        {
+            SqlConnection.ClearAllPools();
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == 1433 && c.State == TcpState.Established);
+        }
+
         [Fact]
         public void AddBook_ThenGetBookInfoById_GivesBackEveryField()
         {
@@ -60,6 +70,10 @@ namespace GalvaDor.BMS.Tests
             Assert.Equal(book.Publisher, found.Publisher);
             Assert.Equal(book.PublishDate, found.PublishDate);
             Assert.Equal(book.ISBN, found.ISBN);
+
+            book.BookName = null;
+            Assert.Throws<SqlException>(() => component.AddBook(book));
+            Assert.Equal(0, OpenConnections());
         }
 
         [Fact]
@@ -89,6 +103,9 @@ namespace GalvaDor.BMS.Tests
 
             book.Id = -1;
             Assert.Equal(0, component.EditBook(book));
+            book.ISBN = null;
+            Assert.Throws<SqlException>(() => component.EditBook(book));
+            Assert.Equal(0, OpenConnections());
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace GalvaDor.BMS.Manager
         {
             int c = 0;
 
-            SqlConnection conn = new SqlConnection(ConnectionString);
+            using SqlConnection conn = new SqlConnection(ConnectionString);
 
             // The insert lists no columns, so values are matched to the table's column order; Id
             // must be an identity column for five values to fit, and reordering table columns
@@ -59,8 +59,8 @@ namespace GalvaDor.BMS.Manager
 
             conn.Open();
 
-            // Returns the number of rows inserted, 1 on success. If ExecuteNonQuery throws, Close
-            // below is skipped and the connection stays open.
+            // Returns the number of rows inserted, 1 on success. If ExecuteNonQuery throws, the
+            // using declaration still closes the connection.
             c = sqlCmd.ExecuteNonQuery();
             conn.Close();
             return c;
@@ -74,7 +74,7 @@ namespace GalvaDor.BMS.Manager
         public int EditBook(BookInfo entity)
         {
             int c = 0;
-            SqlConnection conn = new SqlConnection(ConnectionString);
+            using SqlConnection conn = new SqlConnection(ConnectionString);
 
             // string.Format has no arguments here and only passes the text through; all values go
             // in as parameters.
@@ -111,7 +111,7 @@ namespace GalvaDor.BMS.Manager
         public BookInfo GetBookInfoById(int id)
         {
             BookInfo entity = new BookInfo();
-            SqlConnection conn = new SqlConnection(ConnectionString);
+            using SqlConnection conn = new SqlConnection(ConnectionString);
 
             string sql = "select * from BookInfo where Id=@Id";
 
